@@ -8,8 +8,6 @@ using System.Windows.Controls;
 using System.ComponentModel;
 using System.Windows.Media.Imaging;
 using System.Linq;
-using PrivaRa.Services;
-using PrivaRa.Models;
 
 namespace PrivaRa
 {

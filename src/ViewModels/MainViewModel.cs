@@ -1,6 +1,3 @@
-using PrivaRa.Services;
-using PrivaRa.Models;
-
 namespace PrivaRa.ViewModels
 {
     /// <summary>
