@@ -48,7 +48,7 @@ public class GameService
             // Даем время игре запуститься
             await Task.Delay(3000);
             
-            if (_gameProcess.HasExited)
+            if (_gameProcess == null || _gameProcess.HasExited)
             {
                 throw new Exception("Процесс игры завершился сразу после запуска");
             }
