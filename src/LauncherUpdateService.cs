@@ -26,8 +26,9 @@ public class LauncherUpdateService
     // Текущая версия лаунчера - загружается из файла
     private string _currentVersion = "1.0.0";
     
-    public LauncherUpdateService()
+    public LauncherUpdateService(string updateJsonUrl = null)
     {
+        _updateJsonUrl = updateJsonUrl ?? _updateJsonUrl;
         _httpClient = new HttpClient();
         _httpClient.Timeout = TimeSpan.FromMinutes(10);
         _httpClient.DefaultRequestHeaders.Add("User-Agent", "BELBETO-Launcher");
