@@ -149,7 +149,7 @@ namespace PrivaRa
                 await Task.Delay(2000);
                 
                 // Проверка обновлений лаунчера
-                await CheckLauncherUpdates();
+                if (_config.AutoUpdate) await CheckLauncherUpdates();
                 
                 Console.WriteLine("Фоновые задачи завершены");
             }
@@ -222,9 +222,8 @@ namespace PrivaRa
         }
 
         /// <summary>
-        /// The window is shown without an owner, so CenterOwner has nothing to center on. Each
-        /// handler below goes through Dispatcher.Invoke so the controls are only touched on the UI
-        /// thread, whichever thread raises the event.
+        /// Each handler below goes through Dispatcher.Invoke so the controls are only touched on
+        /// the UI thread, whichever thread raises the event.
         /// </summary>
         private async void InstallLauncherUpdate(LauncherUpdateInfo updateInfo)
         {
@@ -236,6 +235,7 @@ namespace PrivaRa
                     Title = $"Обновление лаунчера до v{updateInfo.Version}",
                     Width = 400,
                     Height = 150,
+                    Owner = this,
                     WindowStartupLocation = WindowStartupLocation.CenterOwner,
                     ResizeMode = ResizeMode.NoResize
                 };
