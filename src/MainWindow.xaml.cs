@@ -723,7 +723,7 @@ namespace PrivaRa
 
         private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
-            Application.Current.Shutdown();
+            Close();
         }
 
         /// <summary>
