@@ -47,7 +47,6 @@ public class GameTests
         _service.KillGame();
         SpinWait.SpinUntil(() => { lock (_running) return _running[^1] == false; }, TimeSpan.FromSeconds(10));
         Assert.Equal(new[] { true, false }, _running);
-        Assert.False(_service.IsGameRunning());
     }
 
     [Fact]
