@@ -40,15 +40,20 @@ public class DownloadService
             var tempPath = Path.GetTempPath();
             var zipFilePath = Path.Combine(tempPath, downloadInfo.FileName);
             
-            await DownloadGameArchive(downloadInfo.DownloadUrl, zipFilePath, _cancellationTokenSource.Token);
-            
-            StatusChanged?.Invoke("Загрузка завершена, начинается распаковка...");
-            
-            // Распаковываем архив
-            await ExtractGameArchiveWithProgress(zipFilePath, gamePath, _cancellationTokenSource.Token);
-            
-            // Удаляем временный файл
-            File.Delete(zipFilePath);
+            try
+            {
+                await DownloadGameArchive(downloadInfo.DownloadUrl, zipFilePath, _cancellationTokenSource.Token);
+                
+                StatusChanged?.Invoke("Загрузка завершена, начинается распаковка...");
+                
+                // Распаковываем архив
+                await ExtractGameArchiveWithProgress(zipFilePath, gamePath, _cancellationTokenSource.Token);
+            }
+            finally
+            {
+                // Удаляем временный файл, также после отмены или ошибки
+                File.Delete(zipFilePath);
+            }
             
             StatusChanged?.Invoke("Завершение установки...");
             
@@ -114,13 +119,13 @@ public class DownloadService
                 if (string.IsNullOrEmpty(entry.Name))
                 {
                     // Это папка
-                    var dirPath = Path.Combine(extractPath, entry.FullName);
+                    var dirPath = PathInsideFolder(extractPath, entry.FullName);
                     Directory.CreateDirectory(dirPath);
                 }
                 else
                 {
                     // Это файл
-                    var filePath = Path.Combine(extractPath, entry.FullName);
+                    var filePath = PathInsideFolder(extractPath, entry.FullName);
                     var fileDir = Path.GetDirectoryName(filePath);
                     
                     if (!Directory.Exists(fileDir))
@@ -147,10 +152,22 @@ public class DownloadService
             
             StatusChanged?.Invoke($"Распаковка завершена: {processedEntries} файлов");
         }
-        catch (Exception ex)
+        catch (Exception ex) when (ex is not OperationCanceledException)
         {
             throw new Exception($"Ошибка распаковки: {ex.Message}", ex);
         }
+    }
+    
+    // Путь записи архива внутри папки распаковки; запись, выходящая за её пределы, - ошибка
+    internal static string PathInsideFolder(string folder, string entryName)
+    {
+        var root = Path.TrimEndingDirectorySeparator(Path.GetFullPath(folder)) + Path.DirectorySeparatorChar;
+        var path = Path.GetFullPath(Path.Combine(root, entryName));
+        if (!path.StartsWith(root, StringComparison.Ordinal))
+        {
+            throw new IOException($"Файл архива выходит за пределы папки распаковки: {entryName}");
+        }
+        return path;
     }
     
     public void CancelDownload()

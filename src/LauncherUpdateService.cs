@@ -130,15 +130,24 @@ public class LauncherUpdateService
             StatusChanged?.Invoke("Загрузка обновления лаунчера...");
             
             var tempPath = Path.GetTempPath();
-            var zipFilePath = Path.Combine(tempPath, updateInfo.FileName);
+            var zipFilePath = Path.Combine(tempPath, Path.GetFileName(updateInfo.FileName));
             
-            // Загружаем архив
-            await DownloadFile(updateInfo.DownloadUrl, zipFilePath, _cancellationTokenSource.Token);
-            
-            StatusChanged?.Invoke("Установка обновления...");
-            
-            // Устанавливаем обновление
-            var success = await InstallUpdate(zipFilePath, updateInfo);
+            bool success;
+            try
+            {
+                // Загружаем архив
+                await DownloadFile(updateInfo.DownloadUrl, zipFilePath, _cancellationTokenSource.Token);
+                
+                StatusChanged?.Invoke("Установка обновления...");
+                
+                // Устанавливаем обновление
+                success = await InstallUpdate(zipFilePath, updateInfo);
+            }
+            finally
+            {
+                // Архив не остается во временной папке и после отмены или ошибки
+                File.Delete(zipFilePath);
+            }
             
             UpdateCompleted?.Invoke(success);
             return success;
@@ -213,7 +222,7 @@ public class LauncherUpdateService
                     if (string.IsNullOrEmpty(entry.Name))
                         continue; // Пропускаем папки
                         
-                    var filePath = Path.Combine(tempExtractDir, entry.FullName);
+                    var filePath = DownloadService.PathInsideFolder(tempExtractDir, entry.FullName);
                     var fileDir = Path.GetDirectoryName(filePath);
                     
                     if (!string.IsNullOrEmpty(fileDir) && !Directory.Exists(fileDir))
@@ -229,9 +238,6 @@ public class LauncherUpdateService
             File.Delete(zipFilePath);
             
             StatusChanged?.Invoke("Подготовка скрипта обновления...");
-            
-            // Обновляем версию в портабельном файле
-            UpdateCurrentVersion(updateInfo.Version);
             
             // Создаем bat файл для обновления
             var batPath = Path.Combine(currentDirectory, "update_launcher.bat");
@@ -254,6 +260,11 @@ if %errorlevel% neq 0 (
     echo Some files are in use, will retry...
     timeout /t 2 /nobreak >nul
     xcopy /Y /E /I /R ""{tempExtractDir}\*"" ""{currentDirectory}\""
+)
+
+if %errorlevel% neq 0 (
+    echo Update failed, keeping version {_currentVersion}
+    >""{Path.Combine(AppContext.BaseDirectory, "version.dat")}"" echo {_currentVersion}
 )
 
 echo Cleaning temporary files...
@@ -288,6 +299,9 @@ exit";
             };
             
             process.Start();
+            
+            // Обновляем версию в портабельном файле, когда скрипт обновления уже запущен
+            UpdateCurrentVersion(updateInfo.Version);
             
             // Закрываем лаунчер
             Application.Current.Shutdown();

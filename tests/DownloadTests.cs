@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -61,10 +62,12 @@ public class DownloadTests
             await Task.Delay(TimeSpan.FromSeconds(30));
         });
         _service.ProgressChanged += (downloaded, total) => _service.CancelDownload();
+        var info = From(server);
 
-        await _service.DownloadGameFiles(GameLayout.NewGamePath(), From(server));
+        await _service.DownloadGameFiles(GameLayout.NewGamePath(), info);
 
         Assert.Equal(new[] { false }, _completed);
         Assert.Equal("Загрузка отменена", _statuses[^1]);
+        Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), info.FileName)));
     }
 }
