@@ -8,6 +8,7 @@ public class Config
     public string LaunchOptions { get; set; } = "-game csco/csgo -steam -language russian -maxdownloadfilesizemb 200";
     public bool AutoUpdate { get; set; } = true;
     public bool CloseOnLaunch { get; set; } = true;
+    public string LauncherDirectory { get; set; } = AppContext.BaseDirectory;
 }
 
 public class InstallationStatus

@@ -54,8 +54,9 @@ namespace PrivaRa
                 UpdateVersionInUI();
                 _isInitialized = true;
                 
-                // _launcherDirectory was set from AppContext.BaseDirectory above, so this call
-                // only does anything when the two differ.
+                // _launcherDirectory now takes the folder saved in the config, so this call only
+                // does anything when the launcher has moved since then.
+                _launcherDirectory = _config.LauncherDirectory;
                 UpdateGamePathRelativeToLauncher();
                 CheckGameInstallation();
                 
@@ -97,16 +98,12 @@ namespace PrivaRa
         }
 
         /// <summary>
-        /// Cancellation happens before the prompt, so even if the user declines and the window
-        /// stays open, the download and update are already cancelled.
+        /// Cancellation follows the prompt, so when the user declines and the window stays open,
+        /// the download and update go on.
         /// </summary>
         private void MainWindow_Closing(object? sender, CancelEventArgs e)
         {
             Console.WriteLine("=== ЗАКРЫТИЕ ЛАУНЧЕРА ===");
-            
-            // Отменяем все активные операции
-            _downloadService.CancelDownload();
-            _launcherUpdateService.CancelUpdate();
             
             if (_gameService.IsGameRunning())
             {
@@ -124,8 +121,13 @@ namespace PrivaRa
                     // Keeps the launcher open while the game runs and the user chose not to kill
                     // it.
                     e.Cancel = true;
+                    return;
                 }
             }
+            
+            // Отменяем все активные операции
+            _downloadService.CancelDownload();
+            _launcherUpdateService.CancelUpdate();
         }
 
         private void CheckGameStatusOnStartup()
@@ -382,6 +384,7 @@ namespace PrivaRa
                     string relativePath = Path.GetRelativePath(_launcherDirectory, absoluteGamePath);
                     _config.GamePath = Path.Combine(currentDir, relativePath);
                     _launcherDirectory = currentDir;
+                    _config.LauncherDirectory = currentDir;
                     _configService.SaveConfig(_config);
                     GamePathText.Text = _config.GamePath;
                     CheckGameInstallation();
@@ -619,9 +622,11 @@ namespace PrivaRa
                 await _gameService.LaunchGame(_config);
 
                 // Shutdown follows as soon as LaunchGame returns, so with CloseOnLaunch the
-                // launcher does not stay to track the game.
+                // launcher does not stay to track the game. The game-running prompt is unhooked
+                // first: the game that was just started keeps running.
                 if (_config.CloseOnLaunch)
                 {
+                    this.Closing -= MainWindow_Closing;
                     Application.Current.Shutdown();
                 }
                 else
