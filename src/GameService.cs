@@ -86,7 +86,6 @@ public class GameService
         if (_gameProcess != null && !_gameProcess.HasExited)
         {
             _gameProcess.Kill();
-            _gameProcess = null;
         }
     }
 }
