@@ -216,7 +216,7 @@ public class LauncherUpdateService
             StatusChanged?.Invoke("Распаковка обновления во временную папку...");
             await Task.Run(() =>
             {
-                using var archive = System.IO.Compression.ZipFile.OpenRead(zipFilePath);
+                using var archive = ZipFile.OpenRead(zipFilePath);
                 foreach (var entry in archive.Entries)
                 {
                     if (string.IsNullOrEmpty(entry.Name))
