@@ -179,14 +179,14 @@ public class DownloadService
     {
         string[] suffix = { "B", "KB", "MB", "GB" };
         int i = 0;
-        decimal dblBytes = bytes;
+        decimal dBytes = bytes;
         
-        while (Math.Round(dblBytes / 1024) >= 1)
+        while (Math.Round(dBytes / 1024) >= 1)
         {
-            dblBytes /= 1024;
+            dBytes /= 1024;
             i++;
         }
         
-        return $"{dblBytes:n1} {suffix[i]}";
+        return $"{dBytes:n1} {suffix[i]}";
     }
 }
